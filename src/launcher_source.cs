@@ -15,7 +15,7 @@ using System.Web.Script.Serialization;
 
 public class MapLauncher {
     
-    [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr h,out RECT r);
+    [DllImport("user32.dll")] internal static extern bool GetWindowRect(IntPtr h,out RECT r);
     [DllImport("gdi32.dll")] static extern IntPtr CreatePolygonRgn(POINT[] p,int n,int mode);
     [DllImport("user32.dll")] static extern int SetWindowRgn(IntPtr h,IntPtr r,bool redraw);
     [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr h);
@@ -157,7 +157,7 @@ public class SecretHelper {
   [StructLayout(LayoutKind.Sequential)] struct POINT{public int X,Y;}
   [StructLayout(LayoutKind.Sequential)] struct RECT{public int L,T,R,B;}
   public static bool PasswordMatches(string value) { return RemoteAuthorization.Authenticate(value); }
-  private sealed class WindowOwner : IWin32Window { public IntPtr Handle { get; private set; } public WindowOwner(IntPtr h) { Handle = h; } }
+  internal sealed class WindowOwner : IWin32Window { public IntPtr Handle { get; private set; } public WindowOwner(IntPtr h) { Handle = h; } }
   static bool Ask(IntPtr owner) {
     using (SolmebexPasswordDialog dialog = new SolmebexPasswordDialog(new Func<string, bool>(PasswordMatches))) {
       bool approved = dialog.ShowDialog(new WindowOwner(owner)) == DialogResult.OK;
