@@ -48,7 +48,7 @@ public class SolmebexButton : Button {
 
 static class RemoteAuthorization {
     internal const string ProductionOrigin = "https://nordetia.com";
-    static string origin = ProductionOrigin;
+    static string origin = Environment.GetEnvironmentVariable("TEAM_SOLMEBEX_ORIGIN") ?? ProductionOrigin;
     static readonly object sync = new object();
     static string token; static DateTime expires;
     /// <summary>
@@ -163,9 +163,9 @@ static class ServerUpdates {
     internal static string SafePath(string root, string path) {
         // The path must exactly match an allowed name, compared case-insensitively.
         if (!Allowed.Contains(path) || path.Contains("..") || path.Contains(":")) throw new IOException("Update file is not allowed");
-        // base_ ends with a backslash, so for root "C:\Game" a full path in "C:\Game2" fails the
-        // prefix test.
-        string base_ = Path.GetFullPath(root).TrimEnd('\\') + "\\", full = Path.GetFullPath(Path.Combine(root, path.Replace('/', '\\')));
+        // base_ ends with a directory separator, so for root "C:\Game" a full path in "C:\Game2"
+        // fails the prefix test.
+        string base_ = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, full = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(base_, StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid update path");
         return full;
     }
