@@ -85,7 +85,7 @@ public class LauncherTests {
         Stand.Serve(); string root = Stand.Game(), native = Path.Combine(root, "TEAMLauncher.exe");
         using (Process game = Stand.Start(Path.Combine(root, "SuperTank.exe")))
         using (Process launcher = Stand.Start("mono", Path.Combine(root, "Launcher.exe"))) try {
-            Assert.True(Stand.Until(() => Stand.Start("pgrep", "-f", native).WaitForExit(5000)));
+            Assert.True(Stand.Until(() => { using (Process pgrep = Stand.Start("pgrep", "-f", native)) { pgrep.WaitForExit(); return pgrep.ExitCode == 0; } }));
             // Past the 10 seconds Main waits for the window, into SecretHelper.Watch.
             Thread.Sleep(11000);
             Assert.False(launcher.HasExited);
