@@ -80,7 +80,11 @@ static class NativeGateService {
         string d = Folder(root); Directory.CreateDirectory(d);
         lock (gates) {
             if (gates.ContainsKey(d)) return;
-            Thread t = new Thread(() => { Thread own; while (true) { lock (gates) if (!gates.TryGetValue(d, out own) || own != Thread.CurrentThread) return; try { Serve(d); } catch { } Thread.Sleep(100); } }) { IsBackground = true };
+            Thread t = new Thread(() => {
+                // Runs until OwnerExited takes this thread out of the table.
+                Thread own;
+                while (true) { lock (gates) if (!gates.TryGetValue(d, out own) || own != Thread.CurrentThread) return; try { Serve(d); } catch { } Thread.Sleep(100); }
+            }) { IsBackground = true };
             gates[d] = t; t.Start();
         }
     }
