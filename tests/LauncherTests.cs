@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -119,10 +118,9 @@ public class LauncherTests {
     static string Refusal(string[] manifest, params string[] payload) {
         string dir = Stand.Temp(), zip = Path.Combine(dir, "release.zip");
         using (ZipArchive a = ZipFile.Open(zip, ZipArchiveMode.Create)) {
-            var entries = new List<KeyValuePair<string, string>>();
-            if (manifest != null) entries.Add(new KeyValuePair<string, string>("manifest.json", "{\"Files\":[" + string.Join(",", manifest) + "]}"));
-            for (int i = 0; i < payload.Length; i += 2) entries.Add(new KeyValuePair<string, string>("payload/" + payload[i], payload[i + 1]));
-            foreach (var e in entries) using (StreamWriter w = new StreamWriter(a.CreateEntry("TEAM-SOLMEBEX-AutoInstall/" + e.Key).Open())) w.Write(e.Value);
+            Action<string, string> add = (name, body) => { using (StreamWriter w = new StreamWriter(a.CreateEntry("TEAM-SOLMEBEX-AutoInstall/" + name).Open())) w.Write(body); };
+            if (manifest != null) add("manifest.json", "{\"Files\":[" + string.Join(",", manifest) + "]}");
+            for (int i = 0; i < payload.Length; i += 2) add("payload/" + payload[i], payload[i + 1]);
         }
         return Assert.Throws<IOException>(() => ServerUpdates.Extract(zip, Path.Combine(dir, "payload"))).Message;
     }
