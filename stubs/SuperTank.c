@@ -9,26 +9,26 @@
 #include <unistd.h>
 
 int main(void) {
-    char self[4096] = {0}, gate[4200], path[4300], seconds[32];
+    char self[4096] = {0}, gate[4200], path[4300], request[4300], seconds[32];
     const char *nickname = getenv("TEAM_SOLMEBEX_NICKNAME");
     if (nickname && readlink("/proc/self/exe", self, sizeof self - 1) > 0) {
         snprintf(gate, sizeof gate, "%s/TEAM_SOLMEBEX_Helper/gate/%d", dirname(self), (int)getpid());
         /* Written under another name first, so the gate never reads half a request. */
         snprintf(path, sizeof path, "%s.tmp", gate);
+        snprintf(request, sizeof request, "%s.request", gate);
         FILE *f = fopen(path, "wb");
-        char request[4300]; snprintf(request, sizeof request, "%s.request", gate);
         if (f) { fputs(nickname, f); fclose(f); rename(path, request); }
-        const char *answer = "no answer";
-        for (int i = 0; i < 200; i++, usleep(100000)) {
+        int i;
+        for (i = 0; i < 200; i++, usleep(100000)) {
             snprintf(path, sizeof path, "%s.granted", gate);
             if ((f = fopen(path, "rb"))) {
-                int got = fgets(seconds, sizeof seconds, f) != NULL; fclose(f);
-                if (got) { printf("granted %s\n", seconds); answer = NULL; break; }
+                char *got = fgets(seconds, sizeof seconds, f); fclose(f);
+                if (got) { printf("granted %s\n", seconds); break; }
             }
             snprintf(path, sizeof path, "%s.denied", gate);
-            if (access(path, F_OK) == 0) { answer = "denied"; break; }
+            if (access(path, F_OK) == 0) { puts("denied"); break; }
         }
-        if (answer) puts(answer);
+        if (i == 200) puts("no answer");
         fflush(stdout);
     }
     for (;;) pause();
