@@ -163,10 +163,10 @@ static class ServerUpdates {
     internal static string SafePath(string root, string path) {
         // The path must exactly match an allowed name, compared case-insensitively.
         if (!Allowed.Contains(path) || path.Contains("..") || path.Contains(":")) throw new IOException("Update file is not allowed");
-        // base_ ends with a directory separator, so for root "C:\Game" a full path in "C:\Game2"
-        // fails the prefix test.
-        string base_ = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, full = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
-        if (!full.StartsWith(base_, StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid update path");
+        // rootPrefix ends with a directory separator, so for root "C:\Game" a full path in
+        // "C:\Game2" fails the prefix test.
+        string rootPrefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, full = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
+        if (!full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid update path");
         return full;
     }
     internal static object[] Extract(string zip, string destination) {
