@@ -79,7 +79,7 @@ public class MapLauncher {
                     if(map=="stageN_16b.i16")b=mainMap;
                     else using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream(map)){
                         if(s==null)throw new Exception("Missing map resource");
-                        using(var y=new MemoryStream()){s.CopyTo(y);b=y.ToArray();}
+                        using(var copy=new MemoryStream()){s.CopyTo(copy);b=copy.ToArray();}
                     }
                     foreach(string dir in new[]{root,Path.Combine(root,"lang","zh_CN")}){
                         if(!Directory.Exists(dir))continue;
@@ -128,7 +128,7 @@ public static class ValleyVariants {
     string d=Path.Combine(root,"TEAM_SOLMEBEX_Maps","Valley"),marker=Path.Combine(d,"last.dat");
     // If the marker can't be read, previous stays -1. Unreadable text parses to 0.
     int previous=-1;try{int.TryParse(File.ReadAllText(marker),out previous);}catch{}
-    bool game=false;foreach(Process process in Process.GetProcessesByName("SuperTank")){{game=true;process.Dispose();}}
+    bool game=false;foreach(Process process in Process.GetProcessesByName("SuperTank")){game=true;process.Dispose();}
     // While the game runs its files must stay as they are, so the installed map is reused. Index
     // -1 makes Save skip the marker.
     if(game){index=-1;return File.ReadAllBytes(Path.Combine(root,"stageN_16b.i16"));}
@@ -159,7 +159,7 @@ public class SecretHelper {
   public static bool PasswordMatches(string value) { return RemoteAuthorization.Authenticate(value); }
   internal sealed class WindowOwner : IWin32Window { public IntPtr Handle { get; private set; } public WindowOwner(IntPtr h) { Handle = h; } }
   static bool Ask(IntPtr owner) {
-    using (SolmebexPasswordDialog dialog = new SolmebexPasswordDialog(new Func<string, bool>(PasswordMatches))) {
+    using (SolmebexPasswordDialog dialog = new SolmebexPasswordDialog(PasswordMatches)) {
       bool approved = dialog.ShowDialog(new WindowOwner(owner)) == DialogResult.OK;
       // Clears the typed password before the dialog is disposed.
       dialog.ClearPassword();
@@ -294,7 +294,8 @@ public class SolmebexPasswordDialog : Form {
   /// Releasing capture and sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (2) lets the system move
   /// this borderless form. Drags start only from the header above the divider at y 53.
   /// </summary>
-  private void Drag(MouseEventArgs e){if(e.Button!=MouseButtons.Left)return;ReleaseCapture();SendMessage(Handle,0xA1,new IntPtr(2),IntPtr.Zero);}    protected override void OnMouseDown(MouseEventArgs e){base.OnMouseDown(e);if(e.Y<55)Drag(e);}
+  private void Drag(MouseEventArgs e){if(e.Button!=MouseButtons.Left)return;ReleaseCapture();SendMessage(Handle,0xA1,new IntPtr(2),IntPtr.Zero);}
+  protected override void OnMouseDown(MouseEventArgs e){base.OnMouseDown(e);if(e.Y<55)Drag(e);}
   protected override void OnPaint(PaintEventArgs e){
     base.OnPaint(e);
     e.Graphics.SmoothingMode=SmoothingMode.AntiAlias;
