@@ -14,6 +14,5 @@ int ReleaseCapture(void) { return 1; }
 intptr_t SendMessage(void *window, int message, intptr_t w, intptr_t l) { return 0; }
 int SetWindowRgn(void *window, void *region, int redraw) { return 1; }
 void *CreateRectRgn(int left, int top, int right, int bottom) { return (void *)++regions; }
-void *CreatePolygonRgn(const void *points, int count, int mode) { return (void *)++regions; }
 int CombineRgn(void *dest, void *a, void *b, int mode) { return 2; /* SIMPLEREGION */ }
 int DeleteObject(void *object) { return 1; }
